@@ -72,7 +72,7 @@ namespace MySteganography
             // saves the decoded file on the hard drive.
             //
 
-            SaveTheDecodedFile(decodedData, Path.Combine(targetLocation, decodedData.Name));
+            SaveTheDecodedFile(decodedData, Path.Combine(targetLocation, Path.GetFileName(decodedData.Name)));
         }
 
         /// <summary>

@@ -26,12 +26,13 @@ namespace MySteganography.Tests
         }
 
         [Theory]
-        [InlineData(3, 3, 2)]
-        [InlineData(1, 2, 5)]
-        [InlineData(0, 0, 8)]
-        public void DecodesTheHiddenFileIntoTheTargetFolder(int numberOfRed, int numberOfGreen, int numberOfBlue)
+        [InlineData(3, 3, 2, "a.txt")]
+        [InlineData(1, 2, 5, "a.txt")]
+        [InlineData(0, 0, 8, "a.txt")]
+        [InlineData(3, 3, 2, "../a.txt")]
+        public void DecodesTheHiddenFileIntoTheTargetFolder(int numberOfRed, int numberOfGreen, int numberOfBlue, string hiddenName)
         {
-            byte[] name = Encoding.ASCII.GetBytes("a.txt");
+            byte[] name = Encoding.ASCII.GetBytes(hiddenName);
             byte[] secretFile = { 0, 1, 127, 128, 200, 255 };
             byte[] hidden = BitConverter.GetBytes(name.Length).Concat(name)
                 .Concat(BitConverter.GetBytes(secretFile.Length)).Concat(secretFile).ToArray();
