@@ -149,12 +149,6 @@ namespace MySteganography
         private static byte DeriveEncodedByteFromAPixel(Color pixel, int numberOfRed, int numberOfGreen, int numberOfBlue)
         {
             //
-            // byte to return
-            //
-
-            byte decodedByte;
-
-            //
             // bit masks
             //
 
@@ -193,9 +187,7 @@ namespace MySteganography
             pixelR = (byte)(pixelR << (8 - numberOfRed));
             pixelG = (byte)(pixelG << (8 - numberOfRed - numberOfGreen)); 
 
-            decodedByte = (byte)((pixelR) | (pixelG) | (pixelB));
-            
-            return decodedByte;
+            return (byte)(pixelR | pixelG | pixelB);
         }
 
         /// <summary>
